@@ -63,7 +63,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.SA
             double ch1measuredPower;
             nrSignals[0].Chp.Results.GetTotalAggregatedPower(resultName, out ch0measuredPower);
             nrSignals[1].Chp.Results.GetTotalAggregatedPower(resultName, out ch1measuredPower);
-            Double measuredPower = (ch0measuredPower + ch1measuredPower) / 2;
+            double measuredPower = (ch0measuredPower + ch1measuredPower) / 2;
 
             int numSymbolsUsed;
             float[] dataConstellationsReal;
@@ -141,7 +141,7 @@ namespace NationalInstruments.ReferenceDesignLibraries.SA
             // configure the triggers here
             nrSignals[0].ConfigureDigitalEdgeTrigger("", digitalTriggerSource, RFmxNRMXDigitalEdgeTriggerEdge.Rising, 0, true);
             nrSignals[0].Commit("");
-            nint ch0NiRfsaHandle;
+            IntPtr ch0NiRfsaHandle;
             instrHandles[0].DangerousGetNIRfsaHandle(out ch0NiRfsaHandle);
             NIRfsa ch0Rfsa = new NIRfsa(ch0NiRfsaHandle);
             nrSignals[1].ConfigureDigitalEdgeTrigger("", ch0Rfsa.Configuration.Triggers.ReferenceTrigger.TerminalName, RFmxNRMXDigitalEdgeTriggerEdge.Rising, 0, true);
